@@ -74,12 +74,12 @@ public interface IAuthenticationService
     /// oppure un codice di recupero (accettato anche con i trattini intercalati).
     /// </summary>
     Task<AuthResult> LoginAsync(string username, string password, string? code, bool remember,
-                                CancellationToken token);
+                                CancellationToken token = default);
 
-    Task LogoutAsync(CancellationToken token);
+    Task LogoutAsync(CancellationToken token = default);
 
     /// <summary>Prova a ripristinare una sessione già salvata all'avvio.</summary>
-    Task TryRestoreAsync(CancellationToken token);
+    Task TryRestoreAsync(CancellationToken token = default);
 
     /// <summary>
     /// True quando il provider serializza l'identità verso il gioco attraverso l'autenticazione

@@ -79,7 +79,7 @@ public sealed class RemoteAuthenticationProvider : AuthenticationServiceBase
             else
                 _secrets.Delete(SecretName);
 
-            SetSession(new AuthSession(session.Username, session.ExpiresAt, PlayOffline: false));
+            SetSession(new AuthSession(session.Username, session.ExpiresAt, IsMock: false));
             return AuthResult.Ok;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
@@ -138,7 +138,7 @@ public sealed class RemoteAuthenticationProvider : AuthenticationServiceBase
             if (session is null) return;
 
             _token = saved;
-            SetSession(new AuthSession(session.Username, session.ExpiresAt, PlayOffline: false));
+            SetSession(new AuthSession(session.Username, session.ExpiresAt, IsMock: false));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
                                    && !token.IsCancellationRequested)

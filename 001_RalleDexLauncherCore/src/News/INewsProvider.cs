@@ -5,5 +5,5 @@ namespace RalleDex.Launcher.Core.News;
 
 public interface INewsProvider
 {
-    Task<IReadOnlyList<NewsItem>> GetNewsAsync(CancellationToken token);
+    Task<IReadOnlyList<NewsItem>> GetNewsAsync(CancellationToken token = default);
 }

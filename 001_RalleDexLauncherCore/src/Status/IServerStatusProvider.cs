@@ -5,5 +5,5 @@ namespace RalleDex.Launcher.Core.Status;
 
 public interface IServerStatusProvider
 {
-    Task<ServerStatus> GetStatusAsync(CancellationToken token);
+    Task<ServerStatus> GetStatusAsync(CancellationToken token = default);
 }
