@@ -283,8 +283,8 @@ public sealed class AccountViewModel : ObservableObject {
             if (!result.Success) {
                 // Sticky: once a code was required or rejected the field stays shown until a
                 // successful sign-in resets it.
-                NeedsCode = NeedsCode || result.Error is AuthError.CodeRequired or AuthError.CodeInvalid;
-                var codeRequired = result.Error == AuthError.CodeRequired;
+                NeedsCode = NeedsCode || result.Error is AuthError.TotpRequired or AuthError.TotpInvalid;
+                var codeRequired = result.Error == AuthError.TotpRequired;
                 // A first request for a code is shown as a notice, not an error; any other failure
                 // clears the notice and shows the message as the error.
                 Notice = codeRequired ? result.Message : null;

@@ -4,14 +4,12 @@
  */
 using System.Text.Json;
 using System.Windows;
-using RalleDex.Launcher.Core.Account;
+using RalleDex.Launcher.Core.Auth;
 using RalleDex.Launcher.Core.Configuration;
-using RalleDex.Launcher.Core.Diagnostics;
-using RalleDex.Launcher.Core.Launching;
+using RalleDex.Launcher.Core.Launch;
 using RalleDex.Launcher.Core.News;
 using RalleDex.Launcher.Core.Status;
-using RalleDex.Launcher.Core.Updates;
-using RalleDex.Launcher.Desktop.Services;
+using RalleDex.Launcher.Core.Patching;
 
 namespace RalleDex.Launcher.Desktop.ViewModels;
 

@@ -387,6 +387,25 @@ public sealed partial class MainViewModel : ObservableObject
         await Task.WhenAll(account, server, news, launcher);
     }
 
+    /// <summary>
+    /// Offers a newer launcher through ConfirmLauncherUpdate; once it is swapped in, LauncherUpdated
+    /// lets the window restart it. A failure is only logged, so InitializeAsync goes on.
+    /// </summary>
+    private async Task UpdateLauncherAsync()
+    {
+        try
+        {
+            var manifest = await _updater.CheckAsync(LauncherVersion);
+            if (manifest is null || ConfirmLauncherUpdate?.Invoke(manifest.Version) != true) return;
+            await _updater.UpdateAsync(manifest, _updatableExe);
+            LauncherUpdated?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Aggiornamento del launcher non riuscito");
+        }
+    }
+
     /// <summary>Applica le impostazioni salvate, riavviando il controllo se la cartella è cambiata.</summary>
     public void ApplySettings(UserSettings settings)
     {

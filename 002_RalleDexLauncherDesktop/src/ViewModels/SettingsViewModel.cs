@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows.Input;
 using RalleDex.Launcher.Core.Configuration;
-using RalleDex.Launcher.Desktop.Services;
 using Microsoft.Win32;
 
 namespace RalleDex.Launcher.Desktop.ViewModels;
