@@ -1,5 +1,6 @@
 /*
- * Loads the account page's XAML, a grid with one PasswordBox named Password.
+ * Loads the account page's XAML: sign-in with the PasswordBox named Password (the login command's
+ * parameter), the session, and the two-factor panel.
  */
 using System.Windows.Controls;
 

@@ -1,5 +1,6 @@
 /*
- * Loads the settings page's XAML, an empty grid.
+ * Loads the settings page's XAML: game folder, launch and update choices, language, download
+ * limit and the save, reset, repair and log actions.
  */
 using System.Windows.Controls;
 
