@@ -141,11 +141,8 @@ public sealed class GameLauncher
         }
         catch (Exception ex) when (ex is OperationCanceledException or IOException or JsonException)
         {
+            // Every pipe instance is already disposed by its await using.
             logger.LogInformation("Canale del client chiuso: {Error}", ex.Message);
-        }
-        finally
-        {
-            await pipe.DisposeAsync().ConfigureAwait(false);
         }
     }
 

@@ -82,7 +82,7 @@ public sealed class PatchService
 
         // The bytes already in part files count as done, as FileDownloader's onBytes assumes.
         long total = needed.Sum(f => f.Size);
-        long done = needed.Sum(f => File.Exists(PartPath(gameDirectory, f)) ? new FileInfo(PartPath(gameDirectory, f)).Length : 0);
+        long done = needed.Sum(f => new FileInfo(PartPath(gameDirectory, f)) is { Exists: true } part ? part.Length : 0);
         long downloaded = 0;
         var clock = Stopwatch.StartNew();
         var baseUri = new Uri(options.FilesBaseUrl.TrimEnd('/') + "/");
