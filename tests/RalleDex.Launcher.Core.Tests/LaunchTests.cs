@@ -64,7 +64,7 @@ public class LaunchTests
     [Fact]
     public async Task Gameforge_launch_hands_the_code_and_username_over_the_pipe()
     {
-        var dir = GameWith("echo \"$@\" \"$_TNT_CLIENT_APPLICATION_ID\" > seen.txt; sleep 5");
+        var dir = GameWith("echo \"$@\" \"$_TNT_CLIENT_APPLICATION_ID\" > seen.txt; while [ ! -e done ]; do sleep 0.1; done");
         var http = new FakeHttp(r => r.RequestUri!.AbsolutePath == "/api/auth/login"
             ? FakeHttp.Json(HttpStatusCode.OK, new { accessToken = "t", username = "ann", expiresAt = DateTimeOffset.UtcNow.AddHours(1) })
             : FakeHttp.Json(HttpStatusCode.OK, new { code = "one-time", expiresAt = DateTimeOffset.UtcNow.AddMinutes(1) }));
@@ -73,7 +73,10 @@ public class LaunchTests
 
         await Assert.ThrowsAsync<LaunchException>(() => Launcher(options, auth).LaunchAsync(dir));
         await ((IAuthenticationService)auth).LoginAsync("ann", "pw", null, false);
-        await Launcher(options, auth).LaunchAsync(dir);
+        var launcher = Launcher(options, auth);
+        var exited = new TaskCompletionSource<int>();
+        launcher.Exited += (_, code) => exited.TrySetResult(code);
+        await launcher.LaunchAsync(dir);
 
         using var pipe = new NamedPipeClientStream(".", GameLauncher.PipeName, PipeDirection.InOut);
         await pipe.ConnectAsync(5000);
@@ -91,5 +94,10 @@ public class LaunchTests
         Assert.Equal(JsonValueKind.Null, (await Call(4, "ClientLibrary.queryAuthorizationCode")).ValueKind);
         Assert.Equal("ann", (await Call(5, "ClientLibrary.queryGameAccountName")).GetString());
         Assert.Equal("gf 4 app\n", File.ReadAllText(Path.Combine(dir, "seen.txt")));
+
+        // The client exits once the pipe is done: its exit must still reach Exited.
+        pipe.Dispose();
+        File.WriteAllText(Path.Combine(dir, "done"), "");
+        Assert.Equal(0, await exited.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

@@ -108,7 +108,8 @@ public sealed class GameLauncher
     /// </summary>
     private async Task ServeAsync(NamedPipeServerStream pipe, Process client, string code, string username)
     {
-        using var exited = new CancellationTokenSource();
+        // Not disposed: the client's Exited handler may cancel it after serving has ended.
+        var exited = new CancellationTokenSource();
         client.Exited += (_, _) => exited.Cancel();
         if (client.HasExited) exited.Cancel();
         string? pending = code;
