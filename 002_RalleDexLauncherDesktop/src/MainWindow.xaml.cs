@@ -1,7 +1,7 @@
 /*
- * The launcher's window over MainViewModel: after a launch it minimises or closes as the settings
- * say, comes back when the game exits, asks before a launcher update and restarts into the new
- * launcher once it is in place.
+ * The launcher's window over MainViewModel: after a launch it minimises, or hides until the game
+ * exits and then closes, as the settings say; comes back when the game exits, asks before a
+ * launcher update and restarts into the new launcher once it is in place.
  */
 using System.Diagnostics;
 using System.Windows;
@@ -17,12 +17,14 @@ public partial class MainWindow : Window
         DataContext = main;
         main.GameLaunched += (_, _) =>
         {
-            if (main.Settings.CloseOnLaunch) Close();
+            // Hidden, not closed: the launcher lives on until the game exits, so the hand-over completes.
+            if (main.Settings.CloseOnLaunch) Hide();
             else if (main.Settings.MinimizeOnLaunch) WindowState = WindowState.Minimized;
         };
         main.GameExited += (_, _) =>
         {
-            if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+            if (!IsVisible) Close();
+            else if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
         };
         main.ConfirmLauncherUpdate = version => MessageBox.Show(this, Loc.T("LauncherUpdateAsk", version), Title,
             MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
