@@ -30,7 +30,7 @@ public sealed record UserSettings
     /// <summary>Limite di banda per il download dei patch, 0 = illimitato.</summary>
     public int DownloadLimitKilobytes { get; init; }
 
-    public string RememberedUsername { get; init; } = "";
+    public string? RememberedUsername { get; init; }
 
     public List<string> Validate()
     {
