@@ -463,12 +463,12 @@ public sealed partial class MainViewModel : ObservableObject
             Update = !_lastCheck.UpdateAvailable ? UpdateState.UpToDate
                 : _lastCheck.InstalledVersion is null ? UpdateState.NotInstalled : UpdateState.Available;
         }
-        catch (Exception ex) when (IsPatchError(ex))
+        catch (Exception ex)
         {
+            // Any failure ends in Error, so Play is not left disabled by a Checking state.
             _logger.LogWarning("Controllo aggiornamenti non riuscito: {Error}", ex.Message);
             Update = UpdateState.Error;
         }
-        // Exceptions not matched by IsPatchError are not caught here and skip this refresh.
         RaiseTexts();
     }
 
@@ -558,8 +558,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Decides which exceptions CheckUpdatesAsync turns into the Error state and which patch errors
-    /// show their raw message.
+    /// Decides which patch errors show their raw message.
     /// </summary>
     private static bool IsPatchError(Exception ex) => ex is PatchException or ManifestException or DownloadFailedException
         or HttpRequestException or IOException or UnauthorizedAccessException or UnsafePathException;
