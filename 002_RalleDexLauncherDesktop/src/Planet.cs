@@ -128,17 +128,27 @@ public sealed class Planet : Border
 
         // The window is looked up on Loaded so that minimising it pauses the clocks through
         // Update.
+        // The static events are joined on Loaded and left on Unloaded, so a closed window's
+        // planet is not kept alive by them.
         Loaded += (_, _) =>
         {
+            RenderCapability.TierChanged += OnTierChanged;
             StartShader();
+            if (_effect != null) PixelShader.InvalidPixelShaderEncountered += OnShaderRejected;
             if (Window.GetWindow(this) is { } w)
                 w.StateChanged += (_, _) => Update();
         };
+        Unloaded += (_, _) =>
+        {
+            RenderCapability.TierChanged -= OnTierChanged;
+            PixelShader.InvalidPixelShaderEncountered -= OnShaderRejected;
+        };
         IsVisibleChanged += (_, _) => Update();
-        // On a tier change the shader shows again only if it was built, was not rejected and ps
-        // 3.0 is still supported; otherwise the still image returns.
-        RenderCapability.TierChanged += (_, _) => ShowShader(_effect != null && !_rejected && ShaderSupported());
     }
+
+    // On a tier change the shader shows again only if it was built, was not rejected and ps
+    // 3.0 is still supported; otherwise the still image returns.
+    void OnTierChanged(object? sender, EventArgs e) => ShowShader(_effect != null && !_rejected && ShaderSupported());
 
     // Ferma la rotazione senza togliere lo shader.
     public bool Paused
@@ -173,17 +183,18 @@ public sealed class Planet : Border
             Trace.TraceWarning("Pianeta: resta l'immagine fissa ({0})", e.Message);
             return;
         }
-        // Se la scheda video rifiuta lo shader, resta l'immagine fissa.
-        PixelShader.InvalidPixelShaderEncountered += (_, _) =>
-        {
-            // Static event, subscribed only after a successful build; a rejection removes the
-            // effect and restores the image.
-            Trace.TraceWarning("Pianeta: shader rifiutato dalla scheda video, resta l'immagine fissa");
-            _rejected = true;
-            ShowShader(false);
-        };
         ShowShader(true);
         Update();
+    }
+
+    // Se la scheda video rifiuta lo shader, resta l'immagine fissa.
+    void OnShaderRejected(object? sender, EventArgs e)
+    {
+        // Static event, subscribed only after a successful build; a rejection removes the
+        // effect and restores the image.
+        Trace.TraceWarning("Pianeta: shader rifiutato dalla scheda video, resta l'immagine fissa");
+        _rejected = true;
+        ShowShader(false);
     }
 
     // Mostra lo shader al posto dell'immagine fissa, con una dissolvenza in entrata.
