@@ -31,7 +31,7 @@ public abstract class AuthenticationServiceBase : IAuthenticationService
     public abstract Task LogoutAsync(CancellationToken token);
     public abstract Task TryRestoreAsync(CancellationToken token);
 
-    public abstract Task<string> GetGameAuthCodeAsync(CancellationToken token);
+    public abstract Task<string?> GetGameAuthCodeAsync(CancellationToken token);
 
     /// <summary>
     /// Current is set before the event fires, so handlers read the new session, including null
@@ -127,6 +127,6 @@ public sealed class MockAuthenticationProvider(ISecretStore secrets) : Authentic
         return Task.CompletedTask;
     }
 
-    public override Task<string> GetGameAuthCodeAsync(CancellationToken token)
-        => throw new InvalidOperationException("Il provider Mock non rilascia codici per il gioco");
+    // Il provider Mock non rilascia codici per il gioco.
+    public override Task<string?> GetGameAuthCodeAsync(CancellationToken token) => Task.FromResult<string?>(null);
 }

@@ -151,7 +151,7 @@ public sealed class MasterAuthenticationProvider : AuthenticationServiceBase, IT
     /// </summary>
     public override Task TryRestoreAsync(CancellationToken token) => Task.CompletedTask;
 
-    public override async Task<string> GetGameAuthCodeAsync(CancellationToken token)
+    public override async Task<string?> GetGameAuthCodeAsync(CancellationToken token)
     {
         if (Current is null || (_password is null && _session is null))
             throw new InvalidOperationException("Non hai effettuato l'accesso");

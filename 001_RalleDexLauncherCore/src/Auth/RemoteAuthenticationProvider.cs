@@ -147,7 +147,7 @@ public sealed class RemoteAuthenticationProvider : AuthenticationServiceBase
         }
     }
 
-    public override async Task<string> GetGameAuthCodeAsync(CancellationToken token)
+    public override async Task<string?> GetGameAuthCodeAsync(CancellationToken token)
     {
         // Works only after a successful login or restore has set the token.
         var accessToken = _token ?? throw new InvalidOperationException("Non hai effettuato l'accesso");
