@@ -3,9 +3,6 @@
  * regenerating recovery codes, disabling, and querying or clearing trusted devices. Confirming,
  * regenerating and disabling each take a code.
  */
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-
 namespace RalleDex.Launcher.Core.Auth;
 
 public interface ITwoFactorService
