@@ -45,7 +45,7 @@ internal static class ShaderCompiler
     public static byte[] Compile(string source)
     {
         // Entry point "main", target ps_3_0; a negative HRESULT means failure.
-        int hr = D3DCompile(source, source.Length, null, 0, 0, "main", "ps_3_0", (1u << 15) | 0, 0,
+        int hr = D3DCompile(source, source.Length, null, 0, 0, "main", "ps_3_0", 1u << 15, 0,
             out var code, out var errors);
         if (hr < 0 || code == null)
         {
@@ -257,8 +257,8 @@ public sealed class Planet : Border
         // Earth is returned unchanged. The second texture is built in Bgra32, where offset +2 is
         // red, +1 green and +3 alpha. The cloud bytes use the earth's width and height, so both
         // images are read with the same layout.
-        var earth = Load("pianeta-terra.jpg", out var e);
-        Load("pianeta-nuvole.jpg", out var w);
+        var earth = Load("pianeta-terra.jpg", out var earthPixels);
+        Load("pianeta-nuvole.jpg", out var cloudPixels);
         int width = earth.PixelWidth, height = earth.PixelHeight;
 
         var bgra = new byte[width * height * 4];
@@ -272,13 +272,13 @@ public sealed class Planet : Border
                 {
                     int ry = Math.Clamp(y + dy, 0, height - 1);
                     for (int dx = -2; dx <= 2; dx++)
-                        sum += e[(ry * width + (x + dx + width) % width) * 4 + 2];
+                        sum += earthPixels[(ry * width + (x + dx + width) % width) * 4 + 2];
                 }
                 int q = (y * width + x) * 4;
                 // Adding 12 before dividing by 25 rounds to nearest: a sum of 3013 gives 3025/25 =
                 // 121.
                 bgra[q + 1] = (byte)((sum + 12) / 25);
-                bgra[q + 2] = w[q + 2];
+                bgra[q + 2] = cloudPixels[q + 2];
                 bgra[q + 3] = 255;
             }
         var blended = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32,

@@ -12,7 +12,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using RalleDex.Launcher.Core;
 using Microsoft.Extensions.Logging;
 
 namespace RalleDex.Launcher.Core.Auth;
@@ -78,12 +77,12 @@ public sealed class MasterAuthenticationProvider : AuthenticationServiceBase, IT
         {
             var who = username.Trim();
             // A blank code becomes null, so the request carries no TOTP rather than an empty one.
-            var codeclean = string.IsNullOrWhiteSpace(code) ? null : code.Trim();
+            var cleanCode = string.IsNullOrWhiteSpace(code) ? null : code.Trim();
             // Reading the entry may delete it as a side effect when it is malformed or expired. In
             // that case no device token is sent.
             var device = TrustedDevice(who)?.Device;
             var (status, result, refusal) = await RequestAsync(
-                new(who, password, codeclean, null, device), token).ConfigureAwait(false);
+                new(who, password, cleanCode, null, device), token).ConfigureAwait(false);
             var reason = refusal?.Reason;
             // A totp_required refusal while a device token was sent means the server no longer
             // accepts that token. The local entry is dropped so the next login asks for the code.
@@ -98,11 +97,11 @@ public sealed class MasterAuthenticationProvider : AuthenticationServiceBase, IT
             // The refusal carries a session token only for enrollment. That token is kept so the
             // TOTP endpoints can be called, but no game code can be fetched yet.
             if (reason == "totp_enroll_required" &&
-                refusal?.SessionToken is { Length: > 0 } enrollsession)
+                refusal?.SessionToken is { Length: > 0 } enrollSession)
             {
                 // Account GM senza due fattori: la sessione serve ad attivarli.
                 Forget();
-                _session = Protect(enrollsession);
+                _session = Protect(enrollSession);
                 SetSession(new(username.Trim(), null, false, MustEnrollTwoFactor: true));
                 return AuthResult.Ok;
             }
@@ -120,12 +119,12 @@ public sealed class MasterAuthenticationProvider : AuthenticationServiceBase, IT
             Forget();
             // A device is remembered only when the token and its expiry are both present.
             // RememberDevice overwrites any earlier entry for the account.
-            if (result.DeviceToken is { Length: > 0 } device2 && result.DeviceExpiresAt is { } until)
-                RememberDevice(who, device2, until);
+            if (result.DeviceToken is { Length: > 0 } newDevice && result.DeviceExpiresAt is { } until)
+                RememberDevice(who, newDevice, until);
             // The session is preferred. With only a password kept, TotpAsync refuses every
             // two-factor call because _session is null.
-            if (result.SessionToken is { Length: > 0 } sessiontoken)
-                _session = Protect(sessiontoken);
+            if (result.SessionToken is { Length: > 0 } sessionToken)
+                _session = Protect(sessionToken);
             else
                 _password = Protect(password);
             SetSession(new(result.Username, null, false, MustEnrollTwoFactor: false));

@@ -272,8 +272,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // Read from the game folder on every get, so it reflects the disk after a patch or a
             // folder change.
-            var v = PatchService.InstalledVersion(Settings.GameDirectory);
-            return v ?? Loc.T("NotInstalled");
+            return PatchService.InstalledVersion(Settings.GameDirectory) ?? Loc.T("NotInstalled");
         }
     }
 
@@ -504,7 +503,7 @@ public sealed partial class MainViewModel : ObservableObject
             _logger.LogWarning(ex, "Avvio non riuscito");
             // Launch errors from Core.Launch show their own message; anything else is wrapped in
             // UnexpectedError, and cancellation is not caught.
-            ErrorMessage = ex is RalleDex.Launcher.Core.Launch.LaunchException
+            ErrorMessage = ex is LaunchException
                 ? ex.Message : Loc.T("UnexpectedError", ex.Message);
         }
         finally { _launching = false; Raise(nameof(PlayText)); }
